@@ -30,6 +30,15 @@ namespace FirstPersonPOV.Tests
         internal Player Player => Player.m_localPlayer;
         internal GameCamera GameCamera => GameCamera.instance;
         internal Camera Camera => GameCamera.instance.GetComponent<Camera>();
+        internal bool FirstPerson => Vector3.Distance(Camera.transform.position, Player.m_eye.position) < 0.3f;
+
+        /// <summary>A config folder holding these files before the plug-in starts.</summary>
+        internal static string Folder(params (string Name, string Text)[] files)
+        {
+            string folder = Directory.CreateTempSubdirectory("ffpov").FullName;
+            foreach ((string name, string text) in files) File.WriteAllText(Path.Combine(folder, name), text);
+            return folder;
+        }
 
         /// <summary>Creates the plug-in as BepInEx does, then the game's world, and runs one frame.</summary>
         internal void Start()
