@@ -103,6 +103,16 @@ namespace FirstPersonPOV.Tests
             return null;
         }
 
+        /// <summary>A transform of the player's by name, such as "Head" or "LeftHand".</summary>
+        internal Transform Part(string name)
+        {
+            foreach (Transform part in Player.GetComponentsInChildren<Transform>(true))
+            {
+                if (part.gameObject.name == name) return part;
+            }
+            return null;
+        }
+
         internal static float Pitch(Player player) => player.GetLookPitch();
 
         internal static float Yaw(Quaternion rotation) => Mathf.DeltaAngle(0f, rotation.eulerAngles.y);
