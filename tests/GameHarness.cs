@@ -113,6 +113,36 @@ namespace FirstPersonPOV.Tests
             return null;
         }
 
+        /// <summary>Runs a frame and reads the world during the gameplay camera's render, after the plug-in's pre-cull.</summary>
+        internal T DuringRender<T>(Func<T> read)
+        {
+            T seen = default;
+            Camera gameplay = Camera;
+            void Probe(Camera camera)
+            {
+                if (camera == gameplay) seen = read();
+            }
+            Camera.onPreCull += Probe;
+            try
+            {
+                Engine.RunFrame();
+            }
+            finally
+            {
+                Camera.onPreCull -= Probe;
+            }
+            return seen;
+        }
+
+        internal static ItemDrop.ItemData Item(string name, ItemDrop.ItemData.ItemType type, bool bowDraw = false)
+        {
+            ItemDrop.ItemData item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_attack.m_bowDraw = bowDraw;
+            return item;
+        }
+
         internal static float Pitch(Player player) => player.GetLookPitch();
 
         internal static float Yaw(Quaternion rotation) => Mathf.DeltaAngle(0f, rotation.eulerAngles.y);
