@@ -76,15 +76,18 @@ namespace FirstPersonPOV.Tests
             for (int i = 0; i < count; i++) Engine.RunFrame();
         }
 
+        /// <summary>Scrolls in fully; a second frame lets updates that run before the camera see the new zoom.</summary>
         internal void ZoomIn()
         {
             Input.scroll = 100f;
+            Engine.RunFrame();
             Engine.RunFrame();
         }
 
         internal void ZoomOut()
         {
             Input.scroll = -100f;
+            Engine.RunFrame();
             Engine.RunFrame();
         }
 
