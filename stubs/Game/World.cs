@@ -26,12 +26,6 @@ public class Vagon : MonoBehaviour
         m_attachJoin = gameObject.AddComponent<ConfigurableJoint>();
         m_attachJoin.connectedBody = puller.GetComponent<Rigidbody>();
     }
-
-    public void Detach()
-    {
-        if (m_attachJoin != null) Destroy(m_attachJoin);
-        m_attachJoin = null;
-    }
 }
 
 public class Pickable : MonoBehaviour

@@ -10,9 +10,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
         public float magnitude => MathF.Sqrt(x * x + y * y);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
@@ -99,8 +96,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 angles) => Euler(angles.x, angles.y, angles.z);
-
         public Vector3 eulerAngles
         {
             get
@@ -121,7 +116,6 @@ namespace UnityEngine
                 return new Vector3(Mathf.Repeat(ex * Mathf.Rad2Deg, 360f), Mathf.Repeat(ey * Mathf.Rad2Deg, 360f),
                     Mathf.Repeat(ez * Mathf.Rad2Deg, 360f));
             }
-            set => this = Euler(value);
         }
 
         public static float Angle(Quaternion a, Quaternion b) =>
@@ -204,8 +198,6 @@ namespace UnityEngine
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion rot, Vector3 scale)
         {
             Vector3 r = rot * new Vector3(scale.x, 0f, 0f), u = rot * new Vector3(0f, scale.y, 0f),
@@ -234,9 +226,6 @@ namespace UnityEngine
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
 
         // System.Numerics uses row vectors, so it holds the transpose.
         private static System.Numerics.Matrix4x4 ToNumerics(Matrix4x4 m) => new System.Numerics.Matrix4x4(
@@ -280,7 +269,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -295,7 +283,6 @@ namespace UnityEngine
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 max => center + size * 0.5f;
-        public Vector3 min => center - size * 0.5f;
     }
 
     public struct Rect
@@ -303,8 +290,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
         public float yMax => y + height;
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> Values = new Dictionary<int, object>();
         public bool isEmpty => Values.Count == 0;
-        public void Clear() => Values.Clear();
         public bool HasProperty(int id) => Values.ContainsKey(id);
         public void SetVector(int id, Vector4 value) => Values[id] = value;
         public Vector4 GetVector(int id) => Values.TryGetValue(id, out object v) ? (Vector4)v : default;
@@ -125,7 +124,6 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => _values[id] = value;
         public Color GetColor(int id) => _values.TryGetValue(id, out object v) ? (Color)v : default;
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out string value) ? value : "";
     }
 
     public sealed class Mesh : Object
@@ -160,11 +158,7 @@ namespace UnityEngine
             set => _materials = (Material[])value.Clone();
         }
 
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set => _materials = new[] { value };
-        }
+        public Material sharedMaterial => _materials.Length > 0 ? _materials[0] : null;
 
         public void GetPropertyBlock(MaterialPropertyBlock block) => block.CopyFrom(_block);
 
@@ -317,7 +311,6 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int pixelWidth => 1920;
         public int pixelHeight => 1080;
         public float aspect => pixelWidth / (float)pixelHeight;
