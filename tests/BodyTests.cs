@@ -25,7 +25,7 @@ namespace FirstPersonPOV.Tests
             game.ZoomIn();
             game.Look(0f, -30f);
             game.Frames(20);
-            float opacity = LookMath.BodyOpacity(GameHarness.Pitch(game.Player), 20f);
+            float opacity = LookMath.BodyOpacity(game.Player.GetLookPitch(), 20f);
             Assert.InRange(opacity, 0.5f, 0.95f);
             SkinnedMeshRenderer body = game.Part("Body").GetComponent<SkinnedMeshRenderer>();
             Renderer low = game.Part("BodyLow").GetComponent<Renderer>();

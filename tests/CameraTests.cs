@@ -46,12 +46,12 @@ namespace FirstPersonPOV.Tests
             using GameHarness game = new GameHarness();
             game.ZoomIn();
             game.Look(0f, -60f);
-            Assert.Equal(48.8f, GameHarness.Pitch(game.Player), 1);
+            Assert.Equal(48.8f, game.Player.GetLookPitch(), 1);
             game.Look(0f, 200f);
-            Assert.Equal(-100f, GameHarness.Pitch(game.Player), 3);
+            Assert.Equal(-100f, game.Player.GetLookPitch(), 3);
             Assert.True(Quaternion.Angle(game.Player.m_eye.rotation, game.Camera.transform.rotation) < 0.01f);
             game.ZoomOut();
-            Assert.Equal(-89f, GameHarness.Pitch(game.Player), 3);
+            Assert.Equal(-89f, game.Player.GetLookPitch(), 3);
         }
 
         [Fact]
@@ -111,7 +111,7 @@ namespace FirstPersonPOV.Tests
                 game.GameCamera.ToggleFreeFly();
                 Assert.Equal(70f, game.Camera.fieldOfView);
                 Assert.Equal(0.3f, game.Camera.nearClipPlane);
-                Assert.Equal(-89f, GameHarness.Pitch(game.Player), 3);
+                Assert.Equal(-89f, game.Player.GetLookPitch(), 3);
                 Assert.True(game.Player.GetComponentInChildren<LODGroup>(true).animateCrossFading);
                 for (int i = 0; i < 3; i++)
                 {
@@ -119,7 +119,7 @@ namespace FirstPersonPOV.Tests
                     Assert.Equal(70f, game.Camera.fieldOfView);
                     Assert.Equal(Vector3.one, headDuringRender);
                 }
-                Assert.Equal(-89f, GameHarness.Pitch(game.Player), 3);
+                Assert.Equal(-89f, game.Player.GetLookPitch(), 3);
             }
             finally
             {

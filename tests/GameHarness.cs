@@ -146,8 +146,6 @@ namespace FirstPersonPOV.Tests
             return item;
         }
 
-        internal static float Pitch(Player player) => player.GetLookPitch();
-
         internal static float Yaw(Quaternion rotation) => Mathf.DeltaAngle(0f, rotation.eulerAngles.y);
 
         public void Dispose()

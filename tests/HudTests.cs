@@ -170,7 +170,7 @@ namespace FirstPersonPOV.Tests
             game.Frames();
             Assert.Equal(new Vector3(0.3f, 1.7f, -1f), game.Camera.transform.position);
             game.Look(0f, -60f);
-            Assert.Equal(60f, GameHarness.Pitch(game.Player));
+            Assert.Equal(60f, game.Player.GetLookPitch());
             Assert.Equal(70f, game.Camera.fieldOfView);
             Assert.Equal(0.3f, game.Camera.nearClipPlane);
             Assert.False(game.Player.IsVisible());

@@ -213,7 +213,7 @@ namespace BepInEx.Configuration
             File.WriteAllLines(ConfigFilePath, lines);
         }
 
-        /// <summary>Values loaded from the file neither save it again nor count as a user's change.</summary>
+        /// <summary>Values loaded from the file do not save it again.</summary>
         private void Quietly(Action load)
         {
             bool save = SaveOnConfigSet;

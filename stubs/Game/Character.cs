@@ -154,8 +154,7 @@ public class VisEquipment : MonoBehaviour
     internal GameObject Hang(GameObject previous, Transform attach, ItemDrop.ItemData item)
     {
         if (previous != null) Destroy(previous);
-        GameObject visual = World.Model(item.m_shared.m_name, attach, Vector3.zero);
-        return visual;
+        return World.Model(item.m_shared.m_name, attach, Vector3.zero);
     }
 }
 
