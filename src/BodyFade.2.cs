@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-namespace AlbeRel.FirstPersonPOV {
+namespace AlbeRel.FirstPersonPOV.V2 {
 internal static class BodyFade {
     private sealed class GroupState { internal LODGroup Group; internal LOD[] Lods; internal Vector3 Reference; internal float Size;
         internal LODFadeMode FadeMode; internal bool Animate; }

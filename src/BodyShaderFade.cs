@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-namespace AlbeRel.FirstPersonPOV {
+namespace AlbeRel.FirstPersonPOV.V2 {
 internal static class BodyShaderFade {
     private static readonly int FadeId = Shader.PropertyToID("unity_LODFade");private const string Keyword="LOD_FADE_CROSSFADE";
     private sealed class Slot { internal readonly MaterialPropertyBlock Original=new MaterialPropertyBlock();

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-namespace AlbeRel.FirstPersonPOV {
+namespace AlbeRel.FirstPersonPOV.V2 {
 /// <summary>Swings both shoulders about their midpoint so that the line between the
 /// hands follows the aim direction, and restores the original pose afterwards.</summary>
 internal sealed class BowPose {

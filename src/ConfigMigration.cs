@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
 
-namespace AlbeRel.FirstPersonPOV
+namespace AlbeRel.FirstPersonPOV.V2
 {
     internal static class ConfigMigration
     {

@@ -9,7 +9,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace AlbeRel.FirstPersonPOV {
+namespace AlbeRel.FirstPersonPOV.V2 {
     [BepInIncompatibility("alberel.naturalfirstperson")]
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class FirstPersonPOVPlugin : BaseUnityPlugin {

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace AlbeRel.FirstPersonPOV
+namespace AlbeRel.FirstPersonPOV.V2
 {
     internal sealed class MovementSway
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-namespace AlbeRel.FirstPersonPOV
+namespace AlbeRel.FirstPersonPOV.V2
 {
     internal static class VagonTowing
     {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace AlbeRel.FirstPersonPOV
+namespace AlbeRel.FirstPersonPOV.V2
 {
     internal enum BodyFadeTestMode { Off, Native, Manual, Early, Visible }
 

@@ -1,6 +1,6 @@
 using System;
 
-namespace AlbeRel.FirstPersonPOV
+namespace AlbeRel.FirstPersonPOV.V2
 {
     internal static class YawResistance
     {
