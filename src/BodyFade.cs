@@ -8,7 +8,6 @@
  * is recorded in static collections so Restore can undo it, and Cleanup also destroys the cached
  * materials.
  */
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -16,7 +16,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System.Globalization;
-using TMPro;
 using UnityEngine;
 
 namespace AlbeRel.FirstPersonPOV

@@ -6,7 +6,6 @@
  * so it is destroyed when its last renderer slot lets go.
  */
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AlbeRel.FirstPersonPOV

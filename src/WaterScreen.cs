@@ -4,7 +4,6 @@
  * Each frame the image is copied through, then a blurred, down-sampled copy and a blue gradient
  * are blended over it at strength-scaled alpha.
  */
-using System;
 using UnityEngine;
 
 namespace AlbeRel.FirstPersonPOV
