@@ -26,7 +26,7 @@ namespace AlbeRel.FirstPersonPOV
     /// that same id.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInIncompatibility("alberel.naturalfirstperson")]
+    [BepInIncompatibility(ConfigMigration.LegacyGuid)]
     public sealed class FirstPersonPOVPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "alberel.firstpersonpov";
@@ -226,7 +226,7 @@ namespace AlbeRel.FirstPersonPOV
             // are caught and logged; any other exception leaves Awake before patches are applied.
             try
             {
-                importedYawResistanceStart = ConfigMigration.Import(Config, Path.Combine(Paths.ConfigPath, "alberel.naturalfirstperson.cfg"));
+                importedYawResistanceStart = ConfigMigration.Import(Config, Path.Combine(Paths.ConfigPath, ConfigMigration.LegacyGuid + ".cfg"));
                 _savedDefinitions = ConfigMigration.ReadDefinitions(Config.ConfigFilePath);
             }
             catch (IOException ex)
@@ -420,7 +420,7 @@ namespace AlbeRel.FirstPersonPOV
             // so only the main game view is changed around its render.
             Camera.onPreCull += OnCameraPreCull;
             Camera.onPostRender += OnCameraPostRender;
-            Logger.LogInfo("First Person POV 1.0.5 loaded.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
         /// <summary>
