@@ -37,7 +37,7 @@ namespace AlbeRel.FirstPersonPOV
         /// minimum, yaw clamp differences, FOV equality after a grapple, and snapping the bow pose
         /// weight to zero.
         /// </summary>
-        private const float DistanceEpsilon = 0.001f;
+        private const float Tolerance = 0.001f;
         /// <summary>
         /// Settings are static so the nested Harmony patch classes and static helpers can read them
         /// without an instance. All of them are null until Awake binds them, which is why patches
@@ -838,7 +838,7 @@ namespace AlbeRel.FirstPersonPOV
         /// </summary>
         private static bool ShouldUseFirstPerson(Player player, float distance, float minDistance)
         {
-            return CanUseFirstPerson(player) && (_firstPersonLocked || distance <= minDistance + DistanceEpsilon);
+            return CanUseFirstPerson(player) && (_firstPersonLocked || distance <= minDistance + Tolerance);
         }
 
         /// <summary>
@@ -885,7 +885,7 @@ namespace AlbeRel.FirstPersonPOV
             float clampedDelta = Mathf.Clamp(delta, -MaxYawDegrees.Value, MaxYawDegrees.Value);
             // The clamp is written only when it moves the yaw by more than 0.001 degrees, so looks
             // already inside the limit keep their exact yaw.
-            if (!lockBody && LimitSidewaysLook.Value && Mathf.Abs(Mathf.DeltaAngle(delta, clampedDelta)) > DistanceEpsilon)
+            if (!lockBody && LimitSidewaysLook.Value && Mathf.Abs(Mathf.DeltaAngle(delta, clampedDelta)) > Tolerance)
             {
                 cameraYaw = bodyYaw + clampedDelta;
             }
@@ -1209,7 +1209,7 @@ namespace AlbeRel.FirstPersonPOV
             _bowPoseWeight = Mathf.Lerp(_bowPoseWeight, drawing ? 1f : 0f, poseBlend);
             // Snapping small weights to zero lets a release end at exactly zero instead of
             // approaching it forever.
-            if (!drawing && _bowPoseWeight < DistanceEpsilon)
+            if (!drawing && _bowPoseWeight < Tolerance)
             {
                 _bowPoseWeight = 0f;
             }
@@ -1498,7 +1498,7 @@ namespace AlbeRel.FirstPersonPOV
         private static float EvaluateFirstPersonFov(GameCamera camera)
         {
             float baseFov = CameraFovBaseField != null ? (float)CameraFovBaseField.GetValue(camera) : camera.m_fov;
-            if (_grapple == null && Mathf.Abs(camera.m_fov - baseFov) < DistanceEpsilon)
+            if (_grapple == null && Mathf.Abs(camera.m_fov - baseFov) < Tolerance)
             {
                 _grappleFovTracked = false;
             }
