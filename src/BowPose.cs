@@ -414,8 +414,8 @@ internal static class ConfigMigration
     }
 
     /// <summary>
-    /// Returns the look width derived from the legacy yaw settings, or null when nothing was
-    /// imported.
+    /// Returns the yaw resistance start derived from the legacy yaw settings, or null when nothing
+    /// was imported.
     /// </summary>
     internal static float? Import(
         BepInEx.Configuration.ConfigFile config, string legacyPath)
@@ -430,11 +430,11 @@ internal static class ConfigMigration
         float soft = old.Bind("Body Awareness", "SoftYawDegrees", 40f, null).Value;
         // Takes the larger legacy angle plus 10, capped at 90: hard 75 and soft 40 give 85, and
         // hard 85 gives 90.
-        float maxWidth = Math.Min(90f, Math.Max(hard, soft) + 10f);
+        float yawResistanceStart = Math.Min(90f, Math.Max(hard, soft) + 10f);
         // A NaN, or negative infinity from both angles, falls back to 85.
-        if (float.IsNaN(maxWidth) || float.IsInfinity(maxWidth))
+        if (float.IsNaN(yawResistanceStart) || float.IsInfinity(yawResistanceStart))
         {
-            maxWidth = 85f;
+            yawResistanceStart = 85f;
         }
 
         // Preserve every other key.
@@ -444,6 +444,6 @@ internal static class ConfigMigration
         config.Reload();
         config.Remove(config.Bind("Body Awareness", "HardYawDegrees", 75f, null).Definition);
         config.Remove(config.Bind("Internal", "LookDefaultsRevision", 0, null).Definition);
-        return maxWidth;
+        return yawResistanceStart;
     }
 }

@@ -37,10 +37,10 @@ namespace AlbeRel.FirstPersonPOV
         {
             // Outside first person the copy mirrors the original's keyword and _CamCull value; in
             // first person both are cleared.
-            bool useful = !_firstPerson && variant.Original != null && variant.Original.IsKeywordEnabled(Keyword);
-            if (useful) variant.Copy.EnableKeyword(Keyword);
+            bool cull = !_firstPerson && variant.Original != null && variant.Original.IsKeywordEnabled(Keyword);
+            if (cull) variant.Copy.EnableKeyword(Keyword);
             else variant.Copy.DisableKeyword(Keyword);
-            variant.Copy.SetFloat(CamCull, useful ? variant.Original.GetFloat(CamCull) : 0f);
+            variant.Copy.SetFloat(CamCull, cull ? variant.Original.GetFloat(CamCull) : 0f);
         }
 
         internal static void SetFirstPerson(bool active)

@@ -128,15 +128,15 @@ namespace AlbeRel.FirstPersonPOV
             }
             IList owned = _owner != null && TextsField != null ? TextsField.GetValue(_owner) as IList : null;
             // Walks backwards so RemoveAt does not skip entries.
-            for (int shell = Active.Count - 1; shell >= 0; shell--)
+            for (int index = Active.Count - 1; index >= 0; index--)
             {
-                TextState text = Active[shell];
+                TextState text = Active[index];
                 // Texts that were destroyed or are no longer in the owner's list are handed back
                 // and dropped.
                 if (text.Rect == null || owned == null || !owned.Contains(text.Native))
                 {
                     RestoreOne(text);
-                    Active.RemoveAt(shell);
+                    Active.RemoveAt(index);
                     continue;
                 }
                 Transform parent = anchor.parent != null ? anchor.parent : anchor;
@@ -149,7 +149,7 @@ namespace AlbeRel.FirstPersonPOV
                 // of three rows, and the text rises 16 units per second of its timer, e.g. index 4
                 // sits at xMin + 24, yMax + 38 + 16 × age.
                 text.Rect.position = anchor.TransformPoint(new Vector3(
-                    anchor.rect.xMin + 24f + shell % 2 * 56f, anchor.rect.yMax + 16f + shell % 3 * 22f + nativeAge * 16f, 0f));
+                    anchor.rect.xMin + 24f + index % 2 * 56f, anchor.rect.yMax + 16f + index % 3 * 22f + nativeAge * 16f, 0f));
                 text.Rect.gameObject.SetActive(!Hud.IsUserHidden());
             }
         }

@@ -33,11 +33,11 @@ namespace AlbeRel.FirstPersonPOV
             if (_copies.TryGetValue(original, out Transform existing)) return existing;
             // Parents are resolved first, so copies form the same hierarchy; the head's copy hangs
             // from the head's real parent and becomes Root.
-            Transform originalParent = original == _head ? original.parent : Resolve(original.parent);
+            Transform parent = original == _head ? original.parent : Resolve(original.parent);
             Transform copy = _create();
             // The parent is set before local values are copied so they apply relative to the
             // copied parent.
-            copy.parent = originalParent;
+            copy.parent = parent;
             _copies.Add(original, copy);
             Copy(original, copy);
             if (original == _head) Root = copy;

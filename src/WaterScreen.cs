@@ -79,19 +79,19 @@ namespace AlbeRel.FirstPersonPOV
 
             RenderTexture wide = null;
             RenderTexture softened = null;
-            RenderTexture tinted = null;
+            RenderTexture blurred = null;
             try
             {
                 // Stepping down through 1/4, 1/12 and 1/24 with bilinear filtering blurs the
                 // image, e.g. 1920×1080 gives 480×270, 160×90 and 80×45.
                 wide = Buffer(source, 4);
                 softened = Buffer(source, 12);
-                tinted = Buffer(source, 24);
+                blurred = Buffer(source, 24);
                 Graphics.Blit(source, wide);
                 Graphics.Blit(wide, softened);
-                Graphics.Blit(softened, tinted);
+                Graphics.Blit(softened, blurred);
                 _blend.color = new Color(1f, 1f, 1f, _state.Strength);
-                Graphics.Blit(tinted, destination, _blend);
+                Graphics.Blit(blurred, destination, _blend);
                 _blend.color = new Color(1f, 1f, 1f, 0.72f * _state.Strength);
                 Graphics.Blit(_haze, destination, _blend);
             }
@@ -100,7 +100,7 @@ namespace AlbeRel.FirstPersonPOV
                 // Temporaries are released even if a blit throws.
                 if (wide != null) RenderTexture.ReleaseTemporary(wide);
                 if (softened != null) RenderTexture.ReleaseTemporary(softened);
-                if (tinted != null) RenderTexture.ReleaseTemporary(tinted);
+                if (blurred != null) RenderTexture.ReleaseTemporary(blurred);
             }
         }
 
