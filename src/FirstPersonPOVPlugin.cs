@@ -2133,8 +2133,7 @@ namespace AlbeRel.FirstPersonPOV
 
                 if (CameraBaseOffsetField != null)
                 {
-                    Vector3 originalBaseOffset = (Vector3)CameraBaseOffsetField.GetValue(__instance);
-                    __state.BaseOffset = originalBaseOffset;
+                    __state.BaseOffset = (Vector3)CameraBaseOffsetField.GetValue(__instance);
                     __state.BaseOffsetOverridden = true;
 
                     Vector3 eye = EvaluateStableEye(player, dt);

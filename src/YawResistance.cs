@@ -21,7 +21,7 @@ namespace AlbeRel.FirstPersonPOV
             double aimed = width * (System.Math.Pow(factor * factor * factor + 3D * (turn - viewable) / width,
                 1D / 3D) - 1D);
             // e.g. start 60, width 30, relativeYaw 60 and input 10 give 30 × (∛2 − 1), about 7.8.
-            double target = System.Math.Min((double)limit, start + aimed);
+            double target = System.Math.Min(limit, start + aimed);
             return (float)(direction * System.Math.Max(0D, target - alignedYaw));
         }
     }
